@@ -7,7 +7,7 @@ using MongoDB.Bson.Serialization.IdGenerators;
 
 namespace Norrabex.Mongo.Entities
 {
-    public class BaseEntity : IEntity
+    public class MongoEntity : IEntity
     {
         /// <summary>
         /// The id starts as an empty string, not null; the generator fills it with a new ObjectId

@@ -1,0 +1,5 @@
+namespace Norrabex.Mongo.Entities.Abstractions;
+
+public interface IEntity
+{
+}
