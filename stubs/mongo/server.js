@@ -75,8 +75,7 @@ function upsert(documents, filter, update) {
 }
 
 // Runs each write in order; an ordered batch stops at its first error.
-function writes(body, items, write) {
-  const result = { n: 0, ok: 1 };
+function writes(body, items, result, write) {
   const errors = [];
   for (let index = 0; index < items.length; index++) {
     try {
@@ -112,8 +111,7 @@ const commands = {
   },
 
   count(body, db) {
-    const found = matching(collection(db, body.count).documents, body.query);
-    return { n: found.slice(body.skip || 0, body.limit ? (body.skip || 0) + body.limit : undefined).length, ok: 1 };
+    return { n: matching(collection(db, body.count).documents, body.query).length, ok: 1 };
   },
 
   distinct(body, db) {
@@ -129,7 +127,7 @@ const commands = {
 
   insert(body, db) {
     const target = collection(db, body.insert);
-    return writes(body, body.documents, (doc, index, result) => {
+    return writes(body, body.documents, { n: 0, ok: 1 }, (doc, index, result) => {
       const stored = '_id' in doc ? doc : { _id: new ObjectId(), ...doc };
       if (target.documents.some(other => key(other._id) === key(stored._id))) {
         throw new CommandError(11000, 'DuplicateKey', `E11000 duplicate key error collection: ${db}.${body.insert} index: _id_ dup key: ${key(stored._id)}`);
@@ -142,9 +140,8 @@ const commands = {
   update(body, db) {
     const target = collection(db, body.update);
     const upserted = [];
-    const result = writes(body, body.updates, (statement, index, result) => {
+    const result = writes(body, body.updates, { n: 0, nModified: 0, ok: 1 }, (statement, index, result) => {
       const found = matching(target.documents, statement.q);
-      result.nModified = result.nModified || 0;
       if (found.length === 0 && statement.upsert) {
         upserted.push({ index, _id: upsert(target.documents, statement.q, statement.u)._id });
         result.n++;
@@ -161,7 +158,7 @@ const commands = {
 
   delete(body, db) {
     const target = collection(db, body.delete);
-    return writes(body, body.deletes, (statement, index, result) => {
+    return writes(body, body.deletes, { n: 0, ok: 1 }, (statement, index, result) => {
       const found = matching(target.documents, statement.q).slice(0, statement.limit ? 1 : undefined);
       target.documents = target.documents.filter(doc => !found.includes(doc));
       result.n += found.length;
