@@ -32,8 +32,8 @@ internal class SaasMongoContext : IMongoContext
             MongoStore.MongoOption option;
             try
             {
-                // A faulted options Task is dropped from the cache below, so the next call for a
-                // tenant whose secret lookup failed asks the secret store again.
+                // A faulted options or client Task is dropped from the cache below, so the next call
+                // for a tenant whose secret lookup or client creation failed asks the secret store again.
                 option = await _store.Options.GetOrAdd(tenant.TenantCode, current => GetOptions(current)) ?? throw new Exception("Không tìm thấy thông tin cấu hình");
 
                 // A client is created at most once per tenant and reused for every later call with
@@ -47,6 +47,7 @@ internal class SaasMongoContext : IMongoContext
             catch
             {
                 _store.Options.TryRemove(tenant.TenantCode, out _);
+                _store.Clients.TryRemove(tenant.TenantCode, out _);
                 throw new Exception("Không tìm thấy thông tin cấu hình");
             }
         }

@@ -54,10 +54,12 @@ public class SaasTests
     }
 
     [Fact]
-    public async Task AMissingSecretFailsAndIsAskedForAgainOnceItExists()
+    public async Task AMissingOrMistypedSecretFailsAndIsAskedForAgainOnceItIsRight()
     {
         var error = await Assert.ThrowsAsync<Exception>(() => Repository("late").Count());
         Assert.Equal("Không tìm thấy thông tin cấu hình", error.Message);
+        configuration["secrets:late:mongo"] = """{"ConnectionString":"mongodb//typo","Database":"late"}""";
+        await Assert.ThrowsAsync<Exception>(() => Repository("late").Count());
 
         Secret("late");
         await Repository("late").InsertOne(new Product { Code = "late" });
