@@ -734,10 +734,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// </summary>
     /// <param name="name">The name to assign to the index.</param>
     /// <param name="definition">The index key definition specifying which fields to index and their order.</param>
-    /// <param name="spare">Whether the index should be sparse. Sparse indexes only contain entries for documents that have the indexed field.</param>
+    /// <param name="sparse">Whether the index should be sparse. Sparse indexes only contain entries for documents that have the indexed field.</param>
     /// <param name="cancellation">Cancellation token to cancel the operation.</param>
     /// <returns>A task that represents the asynchronous operation.</returns>
-    public async Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool spare = false,
+    public async Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool sparse = false,
         CancellationToken cancellation = default)
     {
         var collection = await GetCollection();
@@ -745,7 +745,7 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
         // Sparse leaves documents that lack the indexed fields out of the index. Creating an index
         // whose name already exists with different keys or options makes the server reject the
         // request.
-        var options = new CreateIndexOptions { Name = name, Sparse = spare };
+        var options = new CreateIndexOptions { Name = name, Sparse = sparse };
         await collection.Indexes.CreateOneAsync(new CreateIndexModel<T>(definition, options),
             cancellationToken: cancellation);
     }

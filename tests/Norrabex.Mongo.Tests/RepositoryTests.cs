@@ -198,7 +198,7 @@ public class RepositoryTests
     public async Task IndexesAreCreatedAndANameReusedWithOtherKeysIsRejected()
     {
         var keys = Builders<Product>.IndexKeys;
-        await repository.CreateIndex("by_code", keys.Ascending(x => x.Code), spare: true);
+        await repository.CreateIndex("by_code", keys.Ascending(x => x.Code), sparse: true);
         await repository.CreateIndexes([("by_quantity", keys.Descending(x => x.Quantity))]);
         await repository.CreateIndexes([("by_status", keys.Ascending(x => x.Status), true), ("by_code", keys.Ascending(x => x.Code), true)]);
 

@@ -111,7 +111,7 @@ public interface IMongoRepository<T> where T : MongoEntity
 
     Task DeleteMany(FilterDefinition<T> filter, CancellationToken cancellation = default);
 
-    Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool spare = false,
+    Task CreateIndex(string name, IndexKeysDefinition<T> definition, bool sparse = false,
         CancellationToken cancellation = default);
 
     Task CreateIndexes(List<(string name, IndexKeysDefinition<T> definition)> definitions,
