@@ -41,8 +41,7 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     {
         // The collection is requested from the context on every operation. Each public method here
         // awaits this first.
-        var db = await this.context.CreateCollection<T>();
-        return db;
+        return await this.context.CreateCollection<T>();
     }
 
     /// <summary>
@@ -198,12 +197,11 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// <returns>A task that represents the asynchronous operation. The task result contains the estimated count of documents in the collection.</returns>
     public async Task<long> Count(CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // This reads collection metadata rather than scanning documents. It ignores any filter and
         // can differ from the exact count, for example after an unclean shutdown or on sharded
         // clusters with orphaned documents.
-        var count = await dataBase.EstimatedDocumentCountAsync(cancellationToken: cancellation);
-        return count;
+        return await collection.EstimatedDocumentCountAsync(cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -214,11 +212,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// <returns>A task that represents the asynchronous operation. The task result contains the count of entities matching the filter.</returns>
     public async Task<long> Count(Expression<Func<T, bool>> filter, CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // Unlike Count with no filter, this counts only matching documents on the server, so its
         // cost grows with the number of matches.
-        var count = await dataBase.CountAsync(filter, null, cancellation);
-        return count;
+        return await collection.CountAsync(filter, null, cancellation);
     }
 
     /// <summary>
@@ -229,11 +226,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// <returns>A task that represents the asynchronous operation. The task result contains the count of entities matching the filter.</returns>
     public async Task<long> Count(FilterDefinition<T> filter, CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // This counts only documents matching the filter on the server. An empty filter counts
         // every document.
-        var count = await dataBase.CountAsync(filter, null, cancellation);
-        return count;
+        return await collection.CountAsync(filter, null, cancellation);
     }
 
     /// <summary>
@@ -247,10 +243,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpdateOne(Expression<Func<T, bool>> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // Only the first match is updated. When nothing matches, this completes without error and
         // without inserting.
-        await dataBase.UpdateOneAsync(filter, update, cancellationToken: cancellation);
+        await collection.UpdateOneAsync(filter, update, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -264,9 +260,9 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpdateOne(FilterDefinition<T> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // When nothing matches, this completes quietly and inserts nothing.
-        await dataBase.UpdateOneAsync(filter, update, cancellationToken: cancellation);
+        await collection.UpdateOneAsync(filter, update, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -280,10 +276,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpsertOne(Expression<Func<T, bool>> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // When nothing matches, one new document is inserted from the filter's equality fields
         // plus the update. When several match, only the first is updated.
-        await dataBase.UpdateOneAsync(filter, update, new UpdateOptions { IsUpsert = true }, cancellation);
+        await collection.UpdateOneAsync(filter, update, new UpdateOptions { IsUpsert = true }, cancellation);
     }
 
     /// <summary>
@@ -297,10 +293,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpsertOne(FilterDefinition<T> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // When nothing matches, one new document is inserted from the filter's equality fields
         // plus the update.
-        await dataBase.UpdateOneAsync(filter, update, new UpdateOptions { IsUpsert = true }, cancellation);
+        await collection.UpdateOneAsync(filter, update, new UpdateOptions { IsUpsert = true }, cancellation);
     }
 
     /// <summary>
@@ -315,11 +311,11 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task<T> FindOneUpdate(Expression<Func<T, bool>> filter, UpdateDefinition<T> update,
         ReturnDocument @return = ReturnDocument.After, CancellationToken cancellation = default)
     {
-        var db = await GetCollection();
+        var collection = await GetCollection();
         // Without upsert, the result is null when no document matches, whatever ReturnDocument is
         // set to.
         var option = new FindOneAndUpdateOptions<T, T> { ReturnDocument = @return };
-        return await db.FindOneAndUpdateAsync(filter, update, option, cancellation);
+        return await collection.FindOneAndUpdateAsync(filter, update, option, cancellation);
     }
 
     /// <summary>
@@ -334,11 +330,11 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task<T> FindOneUpdate(FilterDefinition<T> filter, UpdateDefinition<T> update,
         ReturnDocument @return = ReturnDocument.After, CancellationToken cancellation = default)
     {
-        var db = await GetCollection();
+        var collection = await GetCollection();
         // The result is null when no document matches. With Before, the caller sees the values as
         // they were before the update.
         var option = new FindOneAndUpdateOptions<T, T> { ReturnDocument = @return };
-        return await db.FindOneAndUpdateAsync(filter, update, option, cancellation);
+        return await collection.FindOneAndUpdateAsync(filter, update, option, cancellation);
     }
 
     /// <summary>
@@ -353,11 +349,11 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task<T> FindOneUpsert(Expression<Func<T, bool>> filter, UpdateDefinition<T> update,
         ReturnDocument @return = ReturnDocument.After, CancellationToken cancellation = default)
     {
-        var db = await GetCollection();
+        var collection = await GetCollection();
         // With ReturnDocument.Before, an insert caused by the upsert returns null, because no
         // document existed before. With After, the new document is returned.
         var option = new FindOneAndUpdateOptions<T, T> { IsUpsert = true, ReturnDocument = @return };
-        return await db.FindOneAndUpdateAsync(filter, update, option, cancellation);
+        return await collection.FindOneAndUpdateAsync(filter, update, option, cancellation);
     }
 
     /// <summary>
@@ -372,10 +368,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task<T> FindOneUpsert(FilterDefinition<T> filter, UpdateDefinition<T> update,
         ReturnDocument @return = ReturnDocument.After, CancellationToken cancellation = default)
     {
-        var db = await GetCollection();
+        var collection = await GetCollection();
         // With ReturnDocument.Before, the result is null when the upsert inserted a new document.
         var option = new FindOneAndUpdateOptions<T, T> { IsUpsert = true, ReturnDocument = @return };
-        return await db.FindOneAndUpdateAsync(filter, update, option, cancellation);
+        return await collection.FindOneAndUpdateAsync(filter, update, option, cancellation);
     }
 
     /// <summary>
@@ -387,11 +383,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// <returns>A task that represents the asynchronous operation. The task result contains the deleted entity, or null if no entity matches the filter.</returns>
     public async Task<T> FindOneDelete(Expression<Func<T, bool>> filter, CancellationToken cancellation = default)
     {
-        var db = await GetCollection();
+        var collection = await GetCollection();
         // Passing null options deletes whichever matching document the server finds first. The
         // result is null when nothing matches.
-        var result = await db.FindOneAndDeleteAsync(filter, null, cancellation);
-        return result;
+        return await collection.FindOneAndDeleteAsync(filter, null, cancellation);
     }
 
     /// <summary>
@@ -403,10 +398,9 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// <returns>A task that represents the asynchronous operation. The task result contains the deleted entity, or null if no entity matches the filter.</returns>
     public async Task<T> FindOneDelete(FilterDefinition<T> filter, CancellationToken cancellation = default)
     {
-        var db = await GetCollection();
+        var collection = await GetCollection();
         // The deleted document is returned as it was. The result is null when nothing matches.
-        var result = await db.FindOneAndDeleteAsync(filter, null, cancellation);
-        return result;
+        return await collection.FindOneAndDeleteAsync(filter, null, cancellation);
     }
 
     /// <summary>
@@ -420,9 +414,9 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpdateMany(Expression<Func<T, bool>> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // When no document matches, this completes without error and without inserting.
-        await dataBase.UpdateManyAsync(filter, update, cancellationToken: cancellation);
+        await collection.UpdateManyAsync(filter, update, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -436,9 +430,9 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpdateMany(FilterDefinition<T> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // Every matching document gets the same update.
-        await dataBase.UpdateManyAsync(filter, update, cancellationToken: cancellation);
+        await collection.UpdateManyAsync(filter, update, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -452,11 +446,11 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpsertMany(Expression<Func<T, bool>> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         var options = new UpdateOptions { IsUpsert = true };
         // Even with UpdateMany, an upsert that matches nothing inserts exactly one document, not
         // one per intended target.
-        await dataBase.UpdateManyAsync(filter, update, options, cancellation);
+        await collection.UpdateManyAsync(filter, update, options, cancellation);
     }
 
     /// <summary>
@@ -470,11 +464,11 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     public async Task UpsertMany(FilterDefinition<T> filter, UpdateDefinition<T> update,
         CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         var options = new UpdateOptions { IsUpsert = true };
         // An upsert with no match inserts a single document. When documents match, all of them are
         // updated and nothing is inserted.
-        await dataBase.UpdateManyAsync(filter, update, options, cancellation);
+        await collection.UpdateManyAsync(filter, update, options, cancellation);
     }
 
     /// <summary>
@@ -485,9 +479,9 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task InsertOne(T entity, CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // The insert fails if a document with the same Id already exists.
-        await dataBase.InsertOneAsync(entity, cancellationToken: cancellation);
+        await collection.InsertOneAsync(entity, cancellationToken: cancellation);
     }
 
     /// <summary>
@@ -498,10 +492,10 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task InsertMany(List<T> entities, CancellationToken cancellation = default)
     {
-        var dataBase = await GetCollection();
+        var collection = await GetCollection();
         // Null or empty lists are rejected by the driver. The driver's default ordered insert
         // stops at the first failing document and keeps the ones already inserted.
-        await dataBase.InsertManyAsync(entities, cancellationToken: cancellation);
+        await collection.InsertManyAsync(entities, cancellationToken: cancellation);
     }
 
     /// <summary>
