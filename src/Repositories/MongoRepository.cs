@@ -803,15 +803,15 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     private async Task<IFindFluent<T, T>> CreateFluent(Expression<Func<T, bool>> filter, SortDefinition<T> sort)
     {
         var collection = await GetCollection();
-        var builders = collection.Find(filter,
+        var builder = collection.Find(filter,
             new FindOptions { AllowDiskUse = true });
         if (sort is not null)
         {
             // A null sort leaves the order to the server.
-            builders.Sort(sort);
+            builder.Sort(sort);
         }
 
-        return builders;
+        return builder;
     }
 
     /// <summary>
@@ -824,14 +824,14 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
     private async Task<IFindFluent<T, T>> CreateFluent(FilterDefinition<T> filter, SortDefinition<T> sort)
     {
         var collection = await GetCollection();
-        var builders = collection.Find(filter,
+        var builder = collection.Find(filter,
             new FindOptions { AllowDiskUse = true });
         if (sort is not null)
         {
             // A null sort leaves the order to the server.
-            builders.Sort(sort);
+            builder.Sort(sort);
         }
 
-        return builders;
+        return builder;
     }
 }
