@@ -580,7 +580,7 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
                 {
                     IsUpsert = true
                 })
-                .Cast<WriteModel<T>>().ToList();
+                .ToList();
 
             // Each chunk is a separate bulk write. If a later chunk fails or is cancelled, earlier
             // chunks stay written, so the whole call is not atomic.
@@ -619,7 +619,7 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
                 {
                     IsUpsert = false
                 })
-                .Cast<WriteModel<T>>().ToList();
+                .ToList();
 
             // Each chunk is a separate bulk write. Earlier chunks stay applied when a later one
             // throws.
@@ -658,7 +658,7 @@ public class MongoRepository<T> : IMongoRepository<T> where T : MongoEntity
                 {
                     IsUpsert = false
                 })
-                .Cast<WriteModel<T>>().ToList();
+                .ToList();
 
             // Each chunk is a separate bulk write. Earlier chunks stay applied when a later one
             // throws.
