@@ -13,13 +13,13 @@ internal class EnterpriseMongoContext : IMongoContext
     // =================================================================================================
     private readonly IServiceProvider provider;
     private readonly MongoStore _store;
-    private readonly string _connection_string;
+    private readonly string _connectionString;
     private readonly string _database;
     public EnterpriseMongoContext(IServiceProvider provider)
     {
         this.provider = provider;
         _store = provider.GetRequiredService<MongoStore>();
-        _connection_string = provider.GetRequiredKeyedService<string>("mongo__connection_string");
+        _connectionString = provider.GetRequiredKeyedService<string>("mongo__connection_string");
         _database = provider.GetRequiredKeyedService<string>("mongo__database");
     }
     // =================================================================================================
@@ -33,7 +33,7 @@ internal class EnterpriseMongoContext : IMongoContext
         {
             // Options are built from the keyed "mongo__connection_string" and "mongo__database"
             // services and cached under "default".
-            var option = await _store.Options.GetOrAdd("default", _ => Task.FromResult(new MongoStore.MongoOption(_connection_string, _database)));
+            var option = await _store.Options.GetOrAdd("default", _ => Task.FromResult(new MongoStore.MongoOption(_connectionString, _database)));
             // The stored Task is cached, so later calls return the same client without rebuilding
             // it.
             return await _store.Clients.GetOrAdd("default", async _ =>
